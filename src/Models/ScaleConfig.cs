@@ -85,7 +85,7 @@ namespace WeighingScale.Models
                     if (File.Exists(configFile))
                     {
                         string json = File.ReadAllText(configFile);
-                        var config = JsonConvert.DeserializeObject<ScaleConfig>(json);
+                        var config = JsonConvert.DeserializeObject<ScaleConfig>(json, new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace });
                         if (config != null) return config;
                     }
                 }
