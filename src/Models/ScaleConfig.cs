@@ -96,7 +96,7 @@ namespace WeighingScale.Models
 
                 // Return default instance if missing or corrupted
                 var defaultConfig = new ScaleConfig();
-                defaultConfig.Save(); // Auto-generate default config file
+                if (!File.Exists(GetConfigFilePath())) defaultConfig.Save(); // Auto-generate default config file, never over the user's
                 return defaultConfig;
             }
         }

@@ -86,6 +86,7 @@ namespace WeighingScale.Tests
                 var fallback = ScaleConfig.Load();
                 Assert.Equal(5, fallback.TarePresets.Count);
                 Assert.Equal("COM1", fallback.PortName);
+                Assert.Equal("{ not json", File.ReadAllText(file));
             }
             finally
             {

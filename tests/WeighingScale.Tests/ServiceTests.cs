@@ -25,6 +25,23 @@ namespace WeighingScale.Tests
 
             Assert.False(File.Exists(old));
             Assert.Contains("[TARE] NetWeight=1.500kg, Status=Stable, PLU=101, Item=Apples, Amount=180.00, Details=Jar", File.ReadAllText(today));
+
+            // Where Logs/Audit cannot be made, the entry goes to the temp fallback
+            string logs = Path.GetDirectoryName(dir);
+            string fallback = Path.Combine(Path.GetTempPath(), "InventoryPlus", "ScaleAudit");
+            if (Directory.Exists(fallback)) Directory.Delete(fallback, true);
+            Directory.Move(logs, logs + ".aside");
+            File.WriteAllText(logs, "");
+            try
+            {
+                AuditLogger.LogWeighingEvent("ZERO", 0m, "kg", null, null, null, "Zero");
+                Assert.Contains("[ZERO]", File.ReadAllText(Path.Combine(fallback, Path.GetFileName(today))));
+            }
+            finally
+            {
+                File.Delete(logs);
+                Directory.Move(logs + ".aside", logs);
+            }
         }
 
         private static void Run(string file, string args)

@@ -42,6 +42,11 @@ namespace WeighingScale
         /// </summary>
         public ScaleReading LatestReading { get; private set; }
 
+        /// <summary>
+        /// Whether the port is open and being read.
+        /// </summary>
+        public bool IsConnected => _running;
+
         public event EventHandler<ScaleReading> ScaleReadingReceived;
         public event EventHandler<bool> ConnectionStateChanged;
 

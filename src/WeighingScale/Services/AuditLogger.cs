@@ -28,6 +28,7 @@ namespace WeighingScale.Services
             catch
             {
                 string fallbackDir = Path.Combine(Path.GetTempPath(), "InventoryPlus", "ScaleAudit");
+                Directory.CreateDirectory(fallbackDir);
                 return fallbackDir;
             }
         }

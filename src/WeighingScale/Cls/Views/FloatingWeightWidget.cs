@@ -112,6 +112,7 @@ namespace WeighingScale.Views
             };
 
             BuildUI();
+            OnConnectionStateChanged(this, WeighingScaleManager.Instance?.IsConnected == true);
 
             // Subscribe to scale manager events
             if (WeighingScaleManager.Instance != null)
