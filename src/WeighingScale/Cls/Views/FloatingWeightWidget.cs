@@ -295,7 +295,7 @@ namespace WeighingScale.Views
             rootGrid.Children.Add(weightGrid);
 
             // === 3. TARE PRESETS ROW ===
-            var tareGrid = new StackPanel
+            var tarePanel = new StackPanel
             {
                 Orientation = Orientation.Horizontal,
                 Margin = new Thickness(0, 2, 0, 8)
@@ -310,7 +310,7 @@ namespace WeighingScale.Views
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(0, 0, 6, 0)
             };
-            tareGrid.Children.Add(tareLabel);
+            tarePanel.Children.Add(tareLabel);
 
             // Clear Button (Zero Tare)
             var btnClearTare = new Button
@@ -341,7 +341,7 @@ namespace WeighingScale.Views
             _panelTareButtons = new StackPanel { Orientation = Orientation.Horizontal };
             PopulateTareButtons();
             scrollTare.Content = _panelTareButtons;
-            tareGrid.Children.Add(scrollTare);
+            tarePanel.Children.Add(scrollTare);
 
             // Button for managing tare presets
             var btnManageTare = new Button
@@ -362,10 +362,10 @@ namespace WeighingScale.Views
             {
                 TarePresetsWindow.ShowWindow();
             };
-            tareGrid.Children.Add(btnManageTare);
+            tarePanel.Children.Add(btnManageTare);
 
-            Grid.SetRow(tareGrid, 3);
-            rootGrid.Children.Add(tareGrid);
+            Grid.SetRow(tarePanel, 3);
+            rootGrid.Children.Add(tarePanel);
 
             // === 4. ACTION BUTTONS ===
             var actionGrid = new Grid();
@@ -390,7 +390,7 @@ namespace WeighingScale.Views
             };
             leftActions.Children.Add(btnZero);
 
-            var btnTareParl = new Button
+            var btnTare = new Button
             {
                 Content = "⊞ Tare",
                 Height = 36,
@@ -402,11 +402,11 @@ namespace WeighingScale.Views
                 BorderThickness = new Thickness(0),
                 Cursor = Cursors.Hand
             };
-            btnTareParl.Click += (s, e) =>
+            btnTare.Click += (s, e) =>
             {
                 WeighingScaleManager.Instance?.TareScale();
             };
-            leftActions.Children.Add(btnTareParl);
+            leftActions.Children.Add(btnTare);
 
             actionGrid.Children.Add(leftActions);
 
