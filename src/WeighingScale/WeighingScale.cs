@@ -165,7 +165,7 @@ namespace WeighingScale
             EnsureInitialized();
 
             // If a parameter is passed, show the settings window
-            if ((dynamic)paramIn != null)
+            if (paramIn != null)
             {
                 Views.WeighingScaleSettingsWindow.ShowWindow(0);
             }
